@@ -1,0 +1,9 @@
+namespace Alexa.DesktopExtension.Forms
+{
+	interface IHotKeyManager
+	{
+		bool RegisterHotKey(uint key);
+
+		void UnregisterHotKey();
+	}
+}

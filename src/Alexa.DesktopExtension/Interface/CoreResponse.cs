@@ -1,0 +1,7 @@
+namespace Reaver.Core.Interface
+{
+    public abstract class CoreResponse
+    {
+        public bool IsSuccessful { get; set; }
+    }
+}

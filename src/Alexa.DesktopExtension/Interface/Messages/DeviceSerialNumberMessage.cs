@@ -1,0 +1,6 @@
+namespace Reaver.Core.Interface.Messages
+{
+    public class DeviceSerialNumberMessage : CoreMessage
+    {   
+    }
+}

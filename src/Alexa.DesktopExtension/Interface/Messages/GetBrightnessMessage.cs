@@ -1,0 +1,6 @@
+namespace Reaver.Core.Interface
+{
+    public sealed class GetBrightnessMessage : CoreMessage
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Reaver.Core.Interface
+{
+    public sealed class LEDAlexaStateMessage : CoreMessage
+    {
+        public string State { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Reaver.Core.Interface.Messages
+{
+    public sealed class LockScreenMessage : CoreMessage
+    {
+        public LockScreenMessage()
+        {
+        }
+    }
+}

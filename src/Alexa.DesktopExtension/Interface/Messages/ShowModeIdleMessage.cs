@@ -1,0 +1,9 @@
+namespace Reaver.Core.Interface.Messages
+{
+    public class ShowModeIdleMessage : CoreMessage
+    {
+        public ShowModeIdleMessage()
+        {
+        }
+    }
+}

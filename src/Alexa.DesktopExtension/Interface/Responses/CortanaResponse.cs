@@ -1,0 +1,9 @@
+namespace Reaver.Core.Interface.Responses
+{
+    public class CortanaResponse : CoreResponse
+    {
+        public CortanaResponse()
+            {
+        }
+    }
+}

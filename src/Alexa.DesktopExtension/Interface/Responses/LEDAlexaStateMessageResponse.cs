@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface
+{
+    public class LEDAlexaStateMessageResponse : CoreResponse
+    {
+        public LEDAlexaStateMessageResponse()
+        {
+            IsSuccessful = true;
+        }
+    }
+}

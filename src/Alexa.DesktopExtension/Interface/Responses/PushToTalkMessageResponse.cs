@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface
+{
+    public class PushToTalkMessageResponse : CoreResponse
+    {
+        public PushToTalkMessageResponse()
+        {
+            IsSuccessful = true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface.Responses
+{
+    public class SimpleFailureResponse : CoreResponse
+    {
+        public SimpleFailureResponse()
+        {
+            IsSuccessful = false;
+        }
+    }
+}

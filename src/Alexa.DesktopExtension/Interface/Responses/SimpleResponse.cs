@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface.Responses
+{
+    public class SimpleSuccessResponse : CoreResponse
+    {
+        public SimpleSuccessResponse()
+        {
+            IsSuccessful = true;
+        }
+    }
+}

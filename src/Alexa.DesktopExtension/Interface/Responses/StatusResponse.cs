@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface
+{
+    public class StatusResponse : CoreResponse
+    {
+        public StatusResponse(bool val)
+        {
+            IsSuccessful = val;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Alexa.DesktopExtension
+{
+	public interface IDesktopExtensionManager
+	{
+		event Action ProcessExited;
+
+		void ShowModeHeartBeat(bool isInShowMode);
+	}
+}

@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface.Messages
+{
+    public class DeviceInfoMessage : CoreMessage
+    {
+        public DeviceInfoMessage()
+        {
+
+        }
+    }
+}

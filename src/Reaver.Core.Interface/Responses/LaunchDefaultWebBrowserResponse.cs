@@ -1,0 +1,10 @@
+namespace Reaver.Core.Interface.Responses
+{
+    public sealed class LaunchDefaultWebBrowserResponse : CoreResponse
+    {
+        public LaunchDefaultWebBrowserResponse(bool isSuccessful)
+        {
+            IsSuccessful = isSuccessful;
+        }
+    }
+}
