@@ -94,7 +94,7 @@ namespace Alexa.Logging.NLog {
 
 		public void Initialize()
 		{
-			LogManager.Configuration = configuration;
+			global::NLog.LogManager.Configuration = configuration;
 			TimeSource.Current = new FastUtcTimeSource();
 		}
 

@@ -10,7 +10,7 @@ namespace Reaver.LogManager
     {
         public static ILogMemoryBuffer CreateMemoryBuffer()
         {
-            return new LogMemoryBuffer(new BackgroundTimer(isAccurate: false) { Name = "LogMemoryBufferTimer" });
+            return new LogMemoryBuffer(new BackgroundTimer(enableVerboseLogging: false) { Name = "LogMemoryBufferTimer" });
         }
 
         public static ILogManager CreateLogManager()

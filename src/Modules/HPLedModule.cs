@@ -59,7 +59,7 @@ namespace Alexa.DesktopExtension
             }
             catch (Exception ex)
             {
-                LOG.Warn(ex, "Unable to load Extensions DLL StackTrace: {0}", ex.StackTrace);
+                LOG.Warn(ex, "Unable to load Extensions DLL StackTrace: {0}", AlexaLogger.Args(ex.StackTrace));
             }
         }
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Alexa.Logging;
 using Reaver.Core.Interface;
-using Reaver.Core.Message;
 
 namespace Alexa.DesktopExtension
 {

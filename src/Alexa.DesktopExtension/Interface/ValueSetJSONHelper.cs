@@ -5,21 +5,21 @@ using Windows.Foundation.Collections;
 
 namespace Reaver.Core.Interface
 {
-    public class ValueSetJSONHelper
+    public static class ValueSetJSONHelper
     {
-        public static void WriteToValueSet(ValueSet message, string key, object obj)
+        public static void WriteToValueSet(this ValueSet message, string key, object obj)
         {
             var innerJson = JsonConvert.SerializeObject(obj);
             message.Add(key, innerJson);
         }
 
-        public static T ReadFromValueSet<T>(ValueSet message, string key, string typeName, Assembly assembly)
+        public static T ReadFromValueSet<T>(this ValueSet message, string key, string typeName, Assembly assembly)
         {
             var type = assembly.GetType(typeName);
             return ReadFromValueSet<T>(message, key, type);
         }
 
-        public static T ReadFromValueSet<T>(ValueSet message, string key, Type type)
+        public static T ReadFromValueSet<T>(this ValueSet message, string key, Type type)
         {
             object boxedMessage;
             if (message.TryGetValue(key, out boxedMessage))

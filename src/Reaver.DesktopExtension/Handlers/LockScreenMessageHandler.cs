@@ -29,7 +29,7 @@ namespace Alexa.DesktopExtension.Handlers
                 LockScreenResultMessage lockScreenResultMessage = new LockScreenResultMessage(false);
                 coreClient.SendAsync<LockScreenResultMessage, StatusResponse>(lockScreenResultMessage, withResponse: true);
 
-                LOG.Error("Unable to lock the computer. Error code: [{0}].", Marshal.GetLastWin32Error());
+                LOG.Error("Unable to lock the computer. Error code: [{0}].", AlexaLogger.Args(Marshal.GetLastWin32Error()));
                 return new SimpleFailureResponse();
             }
 

@@ -1,0 +1,6 @@
+namespace Reaver.Core.Interface
+{
+    public class MessageContext
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Alexa.LogManager
+{
+    public interface ILogManager
+    {
+        DirectoryInfo LogLocation { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Alexa.LogManager
+{
+    public interface ILogMemoryBuffer
+    {
+        void Add(string msg);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Alexa.Logging
+{
+    public interface ILogFilePath
+    {
+        String FullPath { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Reaver.Infrastructure.Utilities
+{
+    public interface IFileSystemUtility
+    {
+        void CreateDirectory(DirectoryInfo folderPath);
+    }
+}

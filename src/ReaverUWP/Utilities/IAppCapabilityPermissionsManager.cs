@@ -1,0 +1,7 @@
+namespace ReaverUWP.Utilities
+{
+    public interface IAppCapabilityPermissionsManager
+    {
+        bool AppRecordingAllowed { get; }
+    }
+}
