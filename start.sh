@@ -8,7 +8,8 @@ export MONO_REGISTRY_PATH="$STANDIN_HOME/registry"
 export MONO_EVENTLOG_TYPE="local:$STANDIN_HOME/eventlog"
 export PATH="$out/bin:$PATH"
 mkdir -p "$STANDIN_HOME"
+# The pipe stays open until the extension has exited too, so the display outlives the extension's shutdown.
 if [ -z "$DISPLAY" ]; then
-    exec xvfb-run -a mono "$out/AlexaApp.exe" "$@"
+    exec xvfb-run -a sh -c 'mono "$0" "$@" | cat' "$out/AlexaApp.exe" "$@"
 fi
-exec mono "$out/AlexaApp.exe" "$@"
+mono "$out/AlexaApp.exe" "$@" | cat

@@ -434,7 +434,8 @@ namespace Windows.ApplicationModel.AppService
                 }
 
                 ended = true;
-                raiseServiceClosed &= !disposed;
+                // Mono breaks open sockets while the process exits; that is no close by the far end.
+                raiseServiceClosed &= !disposed && !Environment.HasShutdownStarted;
                 unanswered.AddRange(pendingResponses.Values);
                 pendingResponses.Clear();
                 heldRequests.Clear();
