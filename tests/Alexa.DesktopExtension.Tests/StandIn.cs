@@ -68,7 +68,7 @@ namespace Alexa.DesktopExtension.Tests
     /// The app's side: provides ComAmazonAlexaCore, answers the extension's requests {"IsSuccessful":true}
     /// and keeps them, and sends the app's messages to the extension.
     /// </summary>
-    internal sealed class App : IDisposable
+    public sealed class App : IDisposable
     {
         private readonly AppServiceProvider provider;
 
