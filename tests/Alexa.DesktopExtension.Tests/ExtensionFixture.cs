@@ -30,10 +30,13 @@ namespace Alexa.DesktopExtension.Tests
             }
 
             App = new App();
+            // The form reads the AoAc capability once, when it is built: build it on an AoAc device.
+            File.WriteAllText(StandIn.DeviceFile("aoac"), "");
             uiThread = new Thread(() => Manager.Run()) { IsBackground = true, Name = "Extension UI" };
             uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.Start();
             Connection = App.WaitForConnection();
+            File.Delete(StandIn.DeviceFile("aoac"));
         }
 
         public BackgroundForm Form => (BackgroundForm)typeof(DesktopExtensionManager)
