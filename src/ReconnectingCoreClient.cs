@@ -87,7 +87,7 @@ namespace Alexa.DesktopExtension
 
             // Otherwise, try to reconnect until we're successful OR the UWP app is no longer running or
             // the system is suspended 
-            while (IsAppRunning() && !stopReconnecting && !isSuspending && !isDisposed && !Connect())
+            while (IsAppRunning() && !stopReconnecting && !isSuspending && !isDisposed && !Reconnect())
             {
                 LOG.Info($"Waiting for {RECONNECT_DELAY} ms before trying to reconnect.");
                 await Task.Delay(RECONNECT_DELAY);

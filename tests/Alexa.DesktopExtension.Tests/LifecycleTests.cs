@@ -1,0 +1,192 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Reaver.Core.Interface;
+using Reaver.Core.Interface.Messages;
+using Windows.Storage;
+using Xunit;
+
+namespace Alexa.DesktopExtension.Tests
+{
+    /// <summary>
+    /// The extension's lifetime: the built extension started as the app starts it, in its own process,
+    /// with a process of the test's standing for the app's process (LocalSettings "processId").
+    /// </summary>
+    public class LifecycleTests
+    {
+        private sealed class Extension : IDisposable
+        {
+            public readonly Process AppProcess = Process.Start("sleep", "600");
+            public readonly Process Process;
+
+            public Extension()
+            {
+                ApplicationData.Current.LocalSettings.Values["processId"] = AppProcess.Id;
+                var exe = Path.Combine(StandIn.Out, "Alexa.DesktopExtension.exe");
+                Process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
+            }
+
+            public void Dispose()
+            {
+                foreach (var process in new[] { Process, AppProcess })
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
+                ApplicationData.Current.LocalSettings.Values["processId"] = Process.GetCurrentProcess().Id;
+            }
+        }
+
+        [Fact]
+        public void StartedBeforeTheAppListensItRetriesConnectsAndAnswers()
+        {
+            StandIn.Init();
+            // The service is published but nobody listens yet (the app is still starting).
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            Directory.CreateDirectory(Path.Combine(StandIn.PackageFolder, "AppServices"));
+            File.WriteAllText(Path.Combine(StandIn.PackageFolder, "AppServices", StandIn.ServiceName), port.ToString());
+
+            using (new Extension())
+            {
+                Thread.Sleep(2500);
+                using (var app = new App())
+                {
+                    var connection = app.WaitForConnection();
+                    Assert.NotNull(App.Send(connection, new CheckLockScreenStatusMessage())["IsLocked"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void HarmlessMistakesEndMainWithoutConnecting()
+        {
+            var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            using (var app = new App())
+            {
+                // Started without package identity.
+                Environment.SetEnvironmentVariable("PACKAGE_FAMILY_NAME", null);
+                try
+                {
+                    main.Invoke(null, new object[] { new string[0] });
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PACKAGE_FAMILY_NAME", StandIn.FamilyName);
+                }
+
+                // A second instance: another one holds the mutex (Mono's named mutex is per process, so in-process).
+                using (var running = new Mutex(true, Process.GetCurrentProcess().ProcessName))
+                {
+                    var second = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+                    second.Start();
+                    Assert.True(second.Join(5000), "the second instance did not exit");
+                    running.ReleaseMutex();
+                }
+
+                Assert.False(app.Connections.TryTake(out _, 1000));
+            }
+        }
+
+        [Fact]
+        public void WhenTheAppExitsTheExtensionShutsDown()
+        {
+            using (var app = new App())
+            using (var extension = new Extension())
+            {
+                app.WaitForConnection();
+
+                extension.AppProcess.Kill();
+
+                Assert.True(extension.Process.WaitForExit(10000), "the extension still runs");
+                Assert.Equal(0, extension.Process.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void ClosedConnectionIsReopenedUntilShutDownMessage()
+        {
+            using (var app = new App())
+            using (new Extension())
+            {
+                var connection = app.WaitForConnection();
+                connection.Dispose();
+                connection = app.WaitForConnection();
+                connection.Dispose();
+                connection = app.WaitForConnection();
+
+                Assert.True((bool)App.Send(connection, new ShutDownMessage())["IsSuccessful"]);
+                connection.Dispose();
+
+                Assert.False(app.Connections.TryTake(out _, 2000), "reconnected after ShutDownMessage");
+            }
+        }
+
+        [Fact]
+        public void MissedShowModeHeartBeatLocksAndShutsDown()
+        {
+            var locked = StandIn.DeviceFile("session_locked");
+            File.Delete(locked);
+            try
+            {
+                using (var app = new App())
+                using (var extension = new Extension())
+                {
+                    var connection = app.WaitForConnection();
+                    App.Send(connection, new ShowModeMessage(true));
+                    App.Send(connection, new ShowModeMessage(false));
+                    Assert.False(extension.Process.WaitForExit(3600), "shut down after show mode ended");
+                    Assert.False(File.Exists(locked));
+
+                    App.Send(connection, new ShowModeMessage(true));
+
+                    Assert.True(extension.Process.WaitForExit(6000), "the extension still runs");
+                    Assert.True(File.Exists(locked));
+                }
+            }
+            finally
+            {
+                File.Delete(locked);
+            }
+        }
+    }
+
+    [Collection("Extension")]
+    public class ShowModeIdleTests
+    {
+        private readonly ExtensionFixture extension;
+
+        public ShowModeIdleTests(ExtensionFixture extension)
+        {
+            this.extension = extension;
+        }
+
+        [Fact]
+        public void ShowModeIdleGivesTimeSinceLastInputAndCpuUse()
+        {
+            var lastInput = StandIn.DeviceFile("last_input");
+            File.WriteAllText(lastInput, "");
+            File.SetLastWriteTimeUtc(lastInput, DateTime.UtcNow.AddSeconds(-90));
+            try
+            {
+                var response = App.Send(extension.Connection, new ShowModeIdleMessage());
+
+                var idle = TimeSpan.Parse((string)response["TimeSinceLastInput"]).TotalSeconds;
+                Assert.InRange(idle, 89, 120);
+                Assert.InRange((double)response["CpuUsage"], 0, 100);
+            }
+            finally
+            {
+                File.Delete(lastInput);
+            }
+        }
+    }
+}
