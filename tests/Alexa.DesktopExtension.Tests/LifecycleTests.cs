@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using Reaver.Core.Interface;
 using Reaver.Core.Interface.Messages;
+using Windows.ApplicationModel.AppService;
 using Windows.Storage;
 using Xunit;
 
@@ -22,12 +23,16 @@ namespace Alexa.DesktopExtension.Tests
         {
             public readonly Process AppProcess = Process.Start("sleep", "600");
             public readonly Process Process;
+            public readonly ManualResetEventSlim LoggingSetUp = new ManualResetEventSlim();
 
             public Extension()
             {
                 ApplicationData.Current.LocalSettings.Values["processId"] = AppProcess.Id;
                 var exe = Path.Combine(StandIn.Out, "Alexa.DesktopExtension.exe");
-                Process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
+                Process = new Process { StartInfo = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true } };
+                Process.OutputDataReceived += (sender, line) => LoggingSetUp.Set(); // its console log's first line
+                Process.Start();
+                Process.BeginOutputReadLine();
             }
 
             public void Dispose()
@@ -55,9 +60,10 @@ namespace Alexa.DesktopExtension.Tests
             Directory.CreateDirectory(Path.Combine(StandIn.PackageFolder, "AppServices"));
             File.WriteAllText(Path.Combine(StandIn.PackageFolder, "AppServices", StandIn.ServiceName), port.ToString());
 
-            using (new Extension())
+            using (var extension = new Extension())
             {
-                Thread.Sleep(2500);
+                Assert.True(extension.LoggingSetUp.Wait(15000));
+                Thread.Sleep(2000); // it tries to connect meanwhile
                 using (var app = new App())
                 {
                     var connection = app.WaitForConnection();
@@ -70,25 +76,29 @@ namespace Alexa.DesktopExtension.Tests
         public void HarmlessMistakesEndMainWithoutConnecting()
         {
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            bool MainReturns()
+            {
+                var thread = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+                thread.Start();
+                return thread.Join(5000);
+            }
+
             using (var app = new App())
             {
-                // Started without package identity.
                 Environment.SetEnvironmentVariable("PACKAGE_FAMILY_NAME", null);
                 try
                 {
-                    main.Invoke(null, new object[] { new string[0] });
+                    Assert.True(MainReturns(), "started without package identity, it did not exit");
                 }
                 finally
                 {
                     Environment.SetEnvironmentVariable("PACKAGE_FAMILY_NAME", StandIn.FamilyName);
                 }
 
-                // A second instance: another one holds the mutex (Mono's named mutex is per process, so in-process).
+                // Another instance holds the mutex (Mono's named mutex is per process, so in-process).
                 using (var running = new Mutex(true, Process.GetCurrentProcess().ProcessName))
                 {
-                    var second = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
-                    second.Start();
-                    Assert.True(second.Join(5000), "the second instance did not exit");
+                    Assert.True(MainReturns(), "the second instance did not exit");
                     running.ReleaseMutex();
                 }
 
@@ -117,11 +127,19 @@ namespace Alexa.DesktopExtension.Tests
             using (var app = new App())
             using (new Extension())
             {
-                var connection = app.WaitForConnection();
+                // An answered request shows the connection is set up on the extension's side, close handler included.
+                AppServiceConnection Answering()
+                {
+                    var opened = app.WaitForConnection();
+                    Assert.NotNull(App.Send(opened, new CheckLockScreenStatusMessage()));
+                    return opened;
+                }
+
+                var connection = Answering();
                 connection.Dispose();
-                connection = app.WaitForConnection();
+                connection = Answering();
                 connection.Dispose();
-                connection = app.WaitForConnection();
+                connection = Answering();
 
                 Assert.True((bool)App.Send(connection, new ShutDownMessage())["IsSuccessful"]);
                 connection.Dispose();
