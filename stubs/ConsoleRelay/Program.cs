@@ -44,6 +44,10 @@ namespace ConsoleRelay
             }
 
             server.Stop();
+
+            // Returning from Main lets Mono's shutdown wait, at times for many seconds, on the library's leftover
+            // socket work; the sessions are closed by now, so the process ends here.
+            Environment.Exit(0);
             return 0;
         }
     }

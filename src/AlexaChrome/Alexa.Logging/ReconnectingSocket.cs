@@ -6,9 +6,12 @@ namespace Alexa.Logging
 {
     /// <summary>
     /// A WebSocket to url + path that connects again after a close it did not ask for, until <see cref="Close"/>.
+    /// OnClose reports the loss of an open connection, not each refused attempt.
     /// </summary>
     internal class ReconnectingSocket
     {
+        private static readonly IAlexaAppLogger LOG = AlexaAppLogger.GetInstance();
+
         private const int RECONNECT_DELAY_MS = 1000;
 
         private readonly string address;
@@ -34,11 +37,21 @@ namespace Alexa.Logging
             }
 
             var newSocket = new WebSocket(address);
+            // The library writes each refused attempt with its stack trace to the console; keep it in the log instead.
+            newSocket.Log.Output = (data, file) => LOG.Debug(data.Message);
+            var opened = false;
             newSocket.OnMessage += (sender, e) => OnMessage?.Invoke(this, e);
-            newSocket.OnOpen += (sender, e) => OnOpen?.Invoke(this, e);
+            newSocket.OnOpen += (sender, e) =>
+            {
+                opened = true;
+                OnOpen?.Invoke(this, e);
+            };
             newSocket.OnClose += (sender, e) =>
             {
-                OnClose?.Invoke(this, e);
+                if (opened)
+                {
+                    OnClose?.Invoke(this, e);
+                }
                 if (!closeRequested)
                 {
                     Task.Delay(RECONNECT_DELAY_MS).ContinueWith(t => Connect());
