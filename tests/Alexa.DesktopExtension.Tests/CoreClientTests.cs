@@ -12,7 +12,7 @@ using Xunit;
 namespace Alexa.DesktopExtension.Tests
 {
     /// <summary>
-    /// The join every job rests on: CoreClient over the app service stand-in.
+    /// The join every request and event rests on: CoreClient over the app service stand-in.
     /// </summary>
     public class CoreClientTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace Alexa.DesktopExtension.Tests
 {
     /// <summary>
-    /// Rules of the utilities the jobs rest on: timers, queues, value equality, HRESULT errors.
+    /// Rules of the utilities the extension rests on: timers, queues, value equality, HRESULT errors.
     /// </summary>
     public class UtilityTests
     {
