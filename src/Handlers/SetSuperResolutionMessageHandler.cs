@@ -19,8 +19,10 @@ namespace Alexa.DesktopExtension.Handlers
         [DllImport("Reaver.SuperResolution.dll", EntryPoint = "EnableSuperResolution", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         static extern int EnableSuperResolution(int isEnabled, int mode);
 
-        [DllImport("Reaver.SuperResolution.dll", EntryPoint = "IsSuperResolutionEnabled", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-        static extern int GetSuperResolution(ref int isEnabled, ref int isActive);
+        /// <summary>
+        /// Reads the state back once it has been set.
+        /// </summary>
+        private readonly GetSuperResolutionMessageHandler getSuperResolution = new GetSuperResolutionMessageHandler();
 
         /// <summary>
         /// Handles a SetSuperResolutionMessage and answers with the Super Resolution state read back afterwards.
@@ -36,19 +38,7 @@ namespace Alexa.DesktopExtension.Handlers
                     return SuperResolutionResponse.FromHResult(hr);
                 }
 
-                int isEnabled = 0;
-                int isActive = 0;
-                hr = GetSuperResolution(ref isEnabled, ref isActive);
-                if (hr == SUCCESS)
-                {
-                    LOG.Debug("SetSuperResolution completed successfully");
-                    return SuperResolutionResponse.FromResult(isEnabled == 1, isActive == 1);
-                }
-                else
-                {
-                    LOG.Debug("Getting Super Resolution failed with HRESULT: 0x" + hr.ToString("x"));
-                    return SuperResolutionResponse.FromHResult(hr);
-                }
+                return getSuperResolution.Handle(new GetSuperResolutionMessage());
             }
             catch (Exception e)
             {

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
 using Windows.Foundation.Collections;
 using Windows.Storage;
@@ -49,7 +48,7 @@ namespace AlexaApp
                 return 1;
             }
 
-            Directory.CreateDirectory(PackageFolder(Package.Current.Id.FamilyName));
+            // Storing a setting creates the package folder: the app is then installed.
             ApplicationData.Current.LocalSettings.Values["processId"] = Process.GetCurrentProcess().Id;
 
             using (var provider = new AppServiceProvider(familyName, AppServiceName))
@@ -61,17 +60,6 @@ namespace AlexaApp
             }
 
             return 0;
-        }
-
-        private static string PackageFolder(string familyName)
-        {
-            string home = Environment.GetEnvironmentVariable("STANDIN_HOME");
-            if (string.IsNullOrEmpty(home))
-            {
-                home = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? string.Empty, ".standin");
-            }
-
-            return Path.Combine(home, "Packages", familyName);
         }
 
         private static void StartExtension()
@@ -237,38 +225,17 @@ namespace AlexaApp
 
         private static List<Type> ReadMessageTypes()
         {
-            Type[] types;
-            try
-            {
-                types = Assembly.LoadFrom(extensionPath).GetTypes();
-            }
-            catch (ReflectionTypeLoadException exception)
-            {
-                types = exception.Types.Where(type => type != null).ToArray();
-            }
-            catch (Exception exception) when (exception is IOException || exception is BadImageFormatException)
-            {
-                Console.Error.WriteLine($"cannot read the extension's message types: {exception.Message}");
-                types = new Type[0];
-            }
-
-            return types.Where(IsCoreMessage).ToList();
+            return Assembly.LoadFrom(extensionPath).GetTypes().Where(IsCoreMessage).ToList();
         }
 
         private static bool IsCoreMessage(Type type)
         {
-            try
+            for (Type baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
             {
-                for (Type baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
+                if (baseType.Name == "CoreMessage")
                 {
-                    if (baseType.Name == "CoreMessage")
-                    {
-                        return true;
-                    }
+                    return true;
                 }
-            }
-            catch (TypeLoadException)
-            {
             }
 
             return false;

@@ -34,19 +34,11 @@ namespace Autofac.Integration.Mef
                         continue;
                     }
 
-                    var registration = RegistrationBuilder
+                    builder.RegisterComponent(RegistrationBuilder
                         .ForDelegate(partType, (context, parameters) => GetExportedValue(container, export))
-                        .ExternallyOwned();
-                    if (export.ContractName == AttributedModelServices.GetContractName(contractType))
-                    {
-                        registration.As(contractType);
-                    }
-                    else
-                    {
-                        registration.Keyed(export.ContractName, contractType);
-                    }
-
-                    builder.RegisterComponent(registration.CreateRegistration());
+                        .As(contractType)
+                        .ExternallyOwned()
+                        .CreateRegistration());
                 }
             }
         }

@@ -42,10 +42,6 @@ namespace System.Management
             properties = props == "*"
                 ? null
                 : props.Split(',').Select(p => p.Trim()).ToArray();
-            if (properties != null && properties.Any(p => !Regex.IsMatch(p, @"^\w+$")))
-            {
-                throw new ManagementException("Invalid query: " + query);
-            }
         }
 
         /// <summary>Path of the class's file (which need not exist); names match case-insensitively, like WMI's.</summary>
@@ -57,36 +53,9 @@ namespace System.Management
                 home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".standin");
             }
 
-            // "\\server\root\WMI" and "root\WMI" name the same local namespace.
-            var path = (scopePath ?? "").Replace('/', '\\');
-            if (path.StartsWith(@"\\", StringComparison.Ordinal))
-            {
-                var end = path.IndexOf('\\', 2);
-                path = end < 0 ? "" : path.Substring(end + 1);
-            }
-
-            var folder = Path.Combine(home, "wmi");
-            foreach (var segment in path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                folder = MatchEntry(folder, segment, Directory.Exists, Directory.GetDirectories);
-            }
-
-            return MatchEntry(folder, className + ".json", File.Exists, Directory.GetFiles);
+            return Path.Combine(home, "wmi", scopePath.Replace('\\', '/'), className + ".json");
         }
 
-        private static string MatchEntry(string folder, string name, Func<string, bool> exists, Func<string, string[]> list)
-        {
-            var exact = Path.Combine(folder, name);
-            if (exists(exact) || !Directory.Exists(folder))
-            {
-                return exact;
-            }
-
-            return list(folder).FirstOrDefault(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))
-                ?? exact;
-        }
-
-        /// <summary>The instances of a class; none when the class has no file.</summary>
         internal static List<JObject> Load(string file)
         {
             string text;
@@ -120,17 +89,7 @@ namespace System.Management
         /// <summary>A JSON value as the .NET value WMI would hand out.</summary>
         internal static object ToValue(JToken token)
         {
-            switch (token)
-            {
-                case null:
-                    return null;
-                case JValue value:
-                    return value.Value;
-                case JArray array:
-                    return array.Select(ToValue).ToArray();
-                default:
-                    return token.ToString(Formatting.None);
-            }
+            return token is JValue value ? value.Value : token?.ToString(Formatting.None);
         }
     }
 }

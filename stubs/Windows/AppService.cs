@@ -123,11 +123,6 @@ namespace Windows.ApplicationModel.AppService
         /// <see cref="AppServiceResponseStatus.Failure"/> when the connection is not open or closes first.</summary>
         public IAsyncOperation<AppServiceResponse> SendMessageAsync(ValueSet message)
         {
-            if (message == null)
-            {
-                throw new ArgumentNullException(nameof(message));
-            }
-
             JObject body = ToJson(message);
             var response = new TaskCompletionSource<AppServiceResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
             long id;
@@ -540,11 +535,6 @@ namespace Windows.ApplicationModel.AppService
         /// <summary>Answers the request; Failure when it was answered already or the connection has closed.</summary>
         public IAsyncOperation<AppServiceResponseStatus> SendResponseAsync(ValueSet message)
         {
-            if (message == null)
-            {
-                throw new ArgumentNullException(nameof(message));
-            }
-
             return TaskAsyncOperation<AppServiceResponseStatus>.FromResult(Answer(message));
         }
 
@@ -654,16 +644,6 @@ namespace Windows.ApplicationModel.AppService
 
         public AppServiceProvider(string packageFamilyName, string appServiceName)
         {
-            if (string.IsNullOrEmpty(packageFamilyName))
-            {
-                throw new ArgumentException("A package family name is required.", nameof(packageFamilyName));
-            }
-
-            if (string.IsNullOrEmpty(appServiceName))
-            {
-                throw new ArgumentException("An app service name is required.", nameof(appServiceName));
-            }
-
             this.appServiceName = appServiceName;
             serviceFile = Path.Combine(StandInFolders.PackageFolder(packageFamilyName), "AppServices", appServiceName);
         }
@@ -683,17 +663,7 @@ namespace Windows.ApplicationModel.AppService
             listener.Start();
             publishedPort = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
 
-            Directory.CreateDirectory(Path.GetDirectoryName(serviceFile));
-            string temporary = serviceFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllText(temporary, publishedPort);
-            if (File.Exists(serviceFile))
-            {
-                File.Replace(temporary, serviceFile, null);
-            }
-            else
-            {
-                File.Move(temporary, serviceFile);
-            }
+            StandInFolders.WriteAtOnce(serviceFile, publishedPort);
 
             TcpListener listening = listener;
             new Thread(() => Accept(listening)) { IsBackground = true, Name = "AppServiceProvider " + appServiceName }.Start();

@@ -71,11 +71,6 @@ namespace Windows.Storage
         {
             get
             {
-                if (key == null)
-                {
-                    throw new ArgumentNullException(nameof(key));
-                }
-
                 lock (values)
                 {
                     return values.TryGetValue(key, out object value) ? value : null;
@@ -84,11 +79,6 @@ namespace Windows.Storage
 
             set
             {
-                if (key == null)
-                {
-                    throw new ArgumentNullException(nameof(key));
-                }
-
                 if (value != null && !SupportedTypes.ContainsKey(value.GetType().Name))
                 {
                     throw new ArgumentException($"Settings cannot hold a value of type {value.GetType()}.", nameof(value));
@@ -165,18 +155,7 @@ namespace Windows.Storage
                 };
             }
 
-            // Write a new file and move it into place, so a reader never sees half a file.
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            string temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllText(temporary, root.ToString(Formatting.Indented), new UTF8Encoding(false));
-            if (File.Exists(file))
-            {
-                File.Replace(temporary, file, null);
-            }
-            else
-            {
-                File.Move(temporary, file);
-            }
+            StandInFolders.WriteAtOnce(file, root.ToString(Formatting.Indented));
         }
     }
 }

@@ -46,11 +46,6 @@ namespace System
     {
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
         {
-            if (source == null)
-            {
-                throw new ArgumentNullException(nameof(source));
-            }
-
             if (source is TaskAsyncOperation<TResult> operation)
             {
                 return operation.Task;

@@ -36,6 +36,22 @@ namespace Windows
         {
             return Path.Combine(Home, "Packages", familyName);
         }
+
+        /// <summary>Writes a new file and moves it into place, so a reader never sees half a file.</summary>
+        internal static void WriteAtOnce(string file, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllText(temporary, text);
+            if (File.Exists(file))
+            {
+                File.Replace(temporary, file, null);
+            }
+            else
+            {
+                File.Move(temporary, file);
+            }
+        }
     }
 }
 
