@@ -169,6 +169,7 @@ namespace Alexa.DesktopExtension
             catch (Exception exception)
             {
                 LOG.Error(exception, "Error starting Desktop Extension.");
+                throw;
             }
         }
 

@@ -65,7 +65,16 @@ namespace Alexa.DesktopExtension
             try
             {
                 mutex = new Mutex(true, Process.GetCurrentProcess().ProcessName);
-                hasHandle = mutex.WaitOne(TimeSpan.FromSeconds(MUTEX_ACQUIRE_TIMEOUT));
+                try
+                {
+                    hasHandle = mutex.WaitOne(TimeSpan.FromSeconds(MUTEX_ACQUIRE_TIMEOUT));
+                }
+                catch (AbandonedMutexException)
+                {
+                    // Another instance of this process died without calling ReleaseMutex; the wait acquired it.
+                    LOG.Warn("Another instance exited without releasing the mutex; continuing.");
+                    hasHandle = true;
+                }
 
                 if (!hasHandle)
                 {
@@ -78,10 +87,6 @@ namespace Alexa.DesktopExtension
                 {
                     LOG.Error("Unable to start DesktopExtensionManager; exiting from Main.");
                 }
-            }
-            catch (AbandonedMutexException)
-            {
-                // Another instance of this process died without calling ReleaseMutex.
             }
             finally
             {

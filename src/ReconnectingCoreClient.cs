@@ -108,6 +108,7 @@ namespace Alexa.DesktopExtension
                 LOG.Error(exception, "Couldn't get app process");
             }
 
+            process?.Dispose();
             return process != null;
         }
     }

@@ -133,7 +133,8 @@ namespace Alexa.LogManager
                 timer.IntervalElapsed += Trim;
                 timer.Start();
             }
-            SimpleConfigurator.ConfigureForTargetLogging( memoryBufferTarget, LogLevel.Trace );
+            // NLog's lines go through Add, under the semaphore that guards snapshots and trims.
+            SimpleConfigurator.ConfigureForTargetLogging( new MethodCallTarget( "memoryBuffer", ( logEvent, parameters ) => Add( memoryBufferTarget.Layout.Render( logEvent ) ) ), LogLevel.Trace );
         }
 
         /// <summary>

@@ -28,6 +28,7 @@ namespace Alexa.DesktopExtension.Handlers
                 Arguments = "/C start " + EscapeForCmd(appLaunchMessage.LaunchString.Replace(' ', '+')),
                 WindowStyle = ProcessWindowStyle.Normal
             });
+            process?.Dispose();
 
             return new AppLaunchResponse(process != null);
         }

@@ -54,7 +54,7 @@ namespace Alexa.DesktopExtension.Handlers
 
         private static string GetHardwareUuid()
         {
-            var searcher = new ManagementObjectSearcher(WMI_SCOPE, "SELECT UUID FROM Win32_ComputerSystemProduct");
+            using (var searcher = new ManagementObjectSearcher(WMI_SCOPE, "SELECT UUID FROM Win32_ComputerSystemProduct"))
             using (ManagementObjectCollection products = searcher.Get())
             {
                 foreach (ManagementObject product in products)
@@ -67,7 +67,7 @@ namespace Alexa.DesktopExtension.Handlers
 
         private static string GetMainDiskSerialNumber()
         {
-            var searcher = new ManagementObjectSearcher(WMI_SCOPE, "SELECT Index, SerialNumber FROM Win32_DiskDrive");
+            using (var searcher = new ManagementObjectSearcher(WMI_SCOPE, "SELECT Index, SerialNumber FROM Win32_DiskDrive"))
             using (ManagementObjectCollection drives = searcher.Get())
             {
                 foreach (ManagementObject drive in drives)

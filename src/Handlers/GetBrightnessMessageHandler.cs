@@ -66,9 +66,9 @@ namespace Alexa.DesktopExtension.Handlers
 
         private void WmiEventArrivedHandler(object sender, EventArrivedEventArgs e)
         {
-            finalBrightness = Convert.ToDouble(e.NewEvent.Properties["Brightness"].Value);
             lock (timerLock)
             {
+                finalBrightness = Convert.ToDouble(e.NewEvent.Properties["Brightness"].Value);
                 timer.Stop();
                 timer.Start();
             }

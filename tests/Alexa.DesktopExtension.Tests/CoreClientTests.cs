@@ -62,6 +62,12 @@ namespace Alexa.DesktopExtension.Tests
 
                 Assert.True(response.IsSuccessful);
                 Assert.True((bool)app.TakeRequest<LockScreenResultMessage>()["Result"]);
+
+                // Unanswered, an unqueued send gives up after its timeout.
+                app.Answers = false;
+                var unanswered = client.SendUnqueuedAsync<LockScreenResultMessage, StatusResponse>(new LockScreenResultMessage(true));
+                Assert.True(unanswered.Wait(15000), "the unqueued send did not time out");
+                Assert.Null(unanswered.Result);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Alexa.DesktopExtension.Tests
         }
 
         [Fact]
-        public void HarmlessMistakesEndMainWithoutConnecting()
+        public void HarmlessMistakesEndMainWithoutConnectingAndAnAbandonedMutexIsTakenOver()
         {
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             bool MainReturns()
@@ -103,6 +103,28 @@ namespace Alexa.DesktopExtension.Tests
                 }
 
                 Assert.False(app.Connections.TryTake(out _, 1000));
+
+                // An instance that died holding the mutex abandoned it: Main takes it over and releases it once the
+                // extension ends (at once here, as the app's process has exited).
+                var exited = Process.Start("true");
+                exited.WaitForExit();
+                ApplicationData.Current.LocalSettings.Values["processId"] = exited.Id;
+                using (var abandoned = new Mutex(false, Process.GetCurrentProcess().ProcessName))
+                {
+                    try
+                    {
+                        var dead = new Thread(() => abandoned.WaitOne());
+                        dead.Start();
+                        dead.Join();
+                        Assert.True(MainReturns(), "started after an abandoned mutex, it did not exit");
+                        Assert.True(abandoned.WaitOne(0), "Main kept the mutex");
+                        abandoned.ReleaseMutex();
+                    }
+                    finally
+                    {
+                        ApplicationData.Current.LocalSettings.Values["processId"] = Process.GetCurrentProcess().Id;
+                    }
+                }
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using Alexa.Logging;
 using Alexa.Logging.NLog;
 using Alexa.LogManager;
@@ -96,6 +97,21 @@ namespace Alexa.DesktopExtension.Tests
                 }
                 timer.Interval = TimeSpan.FromMilliseconds(20);
                 Assert.True(StandIn.WaitFor(() => buffer.Count == 3, 2000));
+
+                // NLog writes into the buffer on other threads while snapshots are taken.
+                var logging = new Thread(() =>
+                {
+                    for (var i = 0; i < 20000; i++)
+                    {
+                        global::NLog.LogManager.GetLogger("Alexa.Other").Info("line");
+                    }
+                });
+                logging.Start();
+                while (logging.IsAlive)
+                {
+                    Assert.True(buffer.LogSnapshot.Count <= 3);
+                }
+                Assert.Equal("[Info] line", buffer.LogSnapshot.Last());
             }
             finally
             {

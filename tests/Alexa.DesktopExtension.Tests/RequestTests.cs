@@ -131,6 +131,13 @@ namespace Alexa.DesktopExtension.Tests
                 Assert.True(StandIn.WaitFor(() => Logged("cmd start /opt/notepad/notepad.exe")));
                 Assert.DoesNotContain("nosuch", File.ReadAllText(ShellLog));
             }
+
+            // A registered open command whose quoted executable path has a space.
+            using (new TempKey(Registry.ClassesRoot, @"Applications\vlc.exe\shell\open\command", ("", "\"/opt/Video LAN/vlc.exe\" \"%1\"")))
+            {
+                Assert.True((bool)Send(new Win32AppLaunchMessage("vlc.exe"))["IsSuccessful"]);
+                Assert.True(StandIn.WaitFor(() => Logged("cmd start /opt/Video LAN/vlc.exe")));
+            }
         }
 
         [Fact]

@@ -75,6 +75,9 @@ namespace Alexa.DesktopExtension.Tests
         public readonly BlockingCollection<AppServiceConnection> Connections = new BlockingCollection<AppServiceConnection>();
         private readonly List<Tuple<string, JObject>> requests = new List<Tuple<string, JObject>>();
 
+        /// <summary>When false, the app leaves the extension's requests unanswered.</summary>
+        public volatile bool Answers = true;
+
         public App()
         {
             StandIn.Init();
@@ -83,6 +86,11 @@ namespace Alexa.DesktopExtension.Tests
             {
                 connection.RequestReceived += (sender, args) =>
                 {
+                    if (!Answers)
+                    {
+                        args.GetDeferral();
+                        return;
+                    }
                     var message = args.Request.Message;
                     var type = (string)message["MessageType"];
                     var answer = new ValueSet();

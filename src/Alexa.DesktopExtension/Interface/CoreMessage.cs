@@ -4,9 +4,11 @@ namespace Reaver.Core.Interface
 {
     public abstract class CoreMessage
     {
+        private readonly Guid traceId = Guid.NewGuid();
+
         public Guid TraceId
         {
-            get { return Guid.NewGuid(); }
+            get { return traceId; }
         }
 
         public MessageContext Context { get; set; }

@@ -171,7 +171,11 @@ namespace Alexa.Logging
                 {
                     queuedRequests.RemoveAt(0);
 
-                    System.Threading.ThreadPool.QueueUserWorkItem(ProcessMessage);
+                    // a message that arrives once the queue is empty schedules its own worker
+                    if (queuedRequests.Count > 0)
+                    {
+                        System.Threading.ThreadPool.QueueUserWorkItem(ProcessMessage);
+                    }
                 }
             }
         }

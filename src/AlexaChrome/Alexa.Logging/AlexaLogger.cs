@@ -188,10 +188,10 @@ namespace Alexa.Logging
                 {
                     if (args != null)
                     {
-                        WriteTrace(SerializeException(e) + "\n" + string.Format(message, args), Thread.CurrentThread.ManagedThreadId, source, lineNumber);
+                        WriteDebug(SerializeException(e) + "\n" + string.Format(message, args), Thread.CurrentThread.ManagedThreadId, source, lineNumber);
                         return;
                     }
-                    WriteTrace(SerializeException(e) + "\n" + message, Thread.CurrentThread.ManagedThreadId, source, lineNumber);
+                    WriteDebug(SerializeException(e) + "\n" + message, Thread.CurrentThread.ManagedThreadId, source, lineNumber);
                 }
             }
         }

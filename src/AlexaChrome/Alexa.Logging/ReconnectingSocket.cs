@@ -43,6 +43,12 @@ namespace Alexa.Logging
             newSocket.OnMessage += (sender, e) => OnMessage?.Invoke(this, e);
             newSocket.OnOpen += (sender, e) =>
             {
+                // Close may have run before this socket was stored: it must not stay open.
+                if (closeRequested)
+                {
+                    newSocket.CloseAsync();
+                    return;
+                }
                 opened = true;
                 OnOpen?.Invoke(this, e);
             };

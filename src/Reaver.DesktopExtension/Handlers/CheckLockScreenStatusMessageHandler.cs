@@ -148,8 +148,9 @@ namespace Alexa.DesktopExtension.Handlers
         public override CoreResponse Handle(CheckLockScreenStatusMessage message)
         {
             bool isLocked = false;
-            if (WTSQuerySessionInformation(IntPtr.Zero, CURRENT_SESSION_ID, WTSInfoClass.WTSSessionInfoEx,
-                out IntPtr ppBuffer, out int _))
+            bool isSuccessful = WTSQuerySessionInformation(IntPtr.Zero, CURRENT_SESSION_ID, WTSInfoClass.WTSSessionInfoEx,
+                out IntPtr ppBuffer, out int _);
+            if (isSuccessful)
             {
                 int pFlags = Marshal.PtrToStructure<WTSInfoExResponse>(ppBuffer).Data.WTSInfoExLevel1.SessionFlags;
 
@@ -157,7 +158,7 @@ namespace Alexa.DesktopExtension.Handlers
 
                 isLocked = pFlags == IS_LOCKED_FLAG;
             }
-            return new CheckLockScreenStatusResponse(isLocked) { IsSuccessful = true };
+            return new CheckLockScreenStatusResponse(isLocked) { IsSuccessful = isSuccessful };
         }
     }
 }

@@ -131,7 +131,7 @@ namespace Reaver.Core.Infrastructure
         public void InitializeRequestHandlers(IEnumerable<ICoreMessageHandler> requestHandlers)
         {
             LOG.Debug("Initializing Request Handlers");
-            lock (mutex)
+            lock (messageHandlers)
             {
                 if (messageHandlers.Count > 0)
                 {
@@ -206,8 +206,9 @@ namespace Reaver.Core.Infrastructure
                     Thread.Sleep(retryBackoff);
                     retryBackoff *= 2;
                 }
-            } while (shouldRetry);
+            } while (shouldRetry && !stopReconnecting);
 
+            appConnection.Dispose();
             return false;
         }
 
@@ -265,7 +266,11 @@ namespace Reaver.Core.Infrastructure
                     valueSet.Add("MessageType", typeof(T).FullName);
                     valueSet.WriteToValueSet("Message", request);
                     var task = connection.SendMessageAsync(valueSet).AsTask();
-                    task.Wait(SEND_MESSAGE_TIMEOUT_MS);
+                    if (!task.Wait(SEND_MESSAGE_TIMEOUT_MS))
+                    {
+                        LOG.Error("SendUnqueuedAsync timed out for {0}. Returning default response", AlexaLogger.Args(typeof(T).FullName));
+                        return default(U);
+                    }
 
                     U result = default(U);
                     if (task.Result.Status == AppServiceResponseStatus.Success)
@@ -382,7 +387,11 @@ namespace Reaver.Core.Infrastructure
                 Type requestTypeType = assembly.GetType(requestType);
                 CoreMessage requestMessage = valueSet.ReadFromValueSet<CoreMessage>("Message", requestTypeType);
 
-                messageHandlers.TryGetValue(requestTypeType, out ICoreMessageHandler requestHandler);
+                ICoreMessageHandler requestHandler;
+                lock (messageHandlers)
+                {
+                    messageHandlers.TryGetValue(requestTypeType, out requestHandler);
+                }
                 ValueSet responseMessage = new ValueSet();
                 if (requestHandler != null)
                 {

@@ -70,18 +70,22 @@ namespace Reaver.Infrastructure
         /// <param name="task">The task to be queued.</param>
         protected sealed override void QueueTask(Task task)
         {
-            if (stopThread)
+            // Dispose sets stopThread under the same lock: a task that passes the check is queued before the worker stops
+            lock (tasks)
             {
-                const string EXCEPTION_MSG = "Attempted to submit work to disposed FifoScheduler: ";
-                LOG.Error(EXCEPTION_MSG + name);
-                throw new InvalidOperationException(EXCEPTION_MSG + name);
+                if (stopThread)
+                {
+                    const string EXCEPTION_MSG = "Attempted to submit work to disposed FifoScheduler: ";
+                    LOG.Error(EXCEPTION_MSG + name);
+                    throw new InvalidOperationException(EXCEPTION_MSG + name);
+                }
+
+                // Queue task for processing
+                tasks.Enqueue(task);
+
+                // Signal that there is a new task available
+                signalThread.Set();
             }
-
-            // Queue task for processing
-            tasks.Enqueue(task);
-
-            // Signal that there is a new task available
-            signalThread.Set();
         }
 
         /// <summary>
@@ -173,11 +177,15 @@ namespace Reaver.Infrastructure
             if (disposing)
             {
                 LOG.Debug("FifoTaskScheduler shutting down worker thread.");
-                stopThread = true;
-                signalThread.Set();
+                lock (tasks)
+                {
+                    stopThread = true;
+                    signalThread.Set();
+                }
 
                 LOG.Debug("FifoTaskScheduler joining with worker thread.");
                 workingThread.Join();
+                signalThread.Dispose();
                 LOG.Debug("FifoTaskScheduler worker thread joined and shut down; disposal complete.");
             }
             disposed = true;

@@ -92,7 +92,10 @@ namespace Alexa.DesktopExtension.AppLaunch
                     WindowStyle = ProcessWindowStyle.Normal
                 };
 
-                appLaunched = Process.Start(startInfo) != null;
+                using (Process process = Process.Start(startInfo))
+                {
+                    appLaunched = process != null;
+                }
 
                 if (!appLaunched)
                 {
@@ -141,8 +144,12 @@ namespace Alexa.DesktopExtension.AppLaunch
                 if (!appLaunched)
                 {
                     LOG.Debug(FAILED_TO_LAUNCH_WIN32_APP_MESSAGE);
+                    return;
                 }
-                SetForegroundWindow(p.MainWindowHandle);
+                using (p)
+                {
+                    SetForegroundWindow(p.MainWindowHandle);
+                }
             }
             catch (Exception e)
             {
@@ -160,11 +167,17 @@ namespace Alexa.DesktopExtension.AppLaunch
 
                 if (isEdgeBrowser)
                 {
-                    return Process.Start("explorer.exe", defaultWebBrowserLaunchCommand) != null;
+                    using (Process process = Process.Start("explorer.exe", defaultWebBrowserLaunchCommand))
+                    {
+                        return process != null;
+                    }
                 }
                 else
                 {
-                    return Process.Start(defaultWebBrowserLaunchCommand) != null;
+                    using (Process process = Process.Start(defaultWebBrowserLaunchCommand))
+                    {
+                        return process != null;
+                    }
                 }
             }
             catch (Exception e)

@@ -37,6 +37,8 @@ namespace Alexa.DesktopExtension.AppLaunch
 
             if (win32AppExePath != null)
             {
+                // Remove the leading quote that commonly surrounds the path
+                win32AppExePath = win32AppExePath.TrimStart('"');
                 int exeIdx = win32AppExePath.IndexOf(".exe");
                 if (exeIdx != -1)
                 {
@@ -232,7 +234,9 @@ namespace Alexa.DesktopExtension.AppLaunch
                                         object commandValue = commandKey.GetValue("");
                                         if (commandValue != null)
                                         {
-                                            string[] commandArgs = commandValue.ToString().Split(' ');
+                                            // A quoted executable path may contain spaces: it ends at the closing quote
+                                            string command = commandValue.ToString();
+                                            string[] commandArgs = command.StartsWith("\"") ? command.Substring(1).Split('"') : command.Split(' ');
                                             if (commandArgs.Length > 0)
                                             {
                                                 return commandArgs[0];
