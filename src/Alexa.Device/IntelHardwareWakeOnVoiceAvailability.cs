@@ -8,7 +8,7 @@ namespace Alexa.Device
     /// </summary>
     public class IntelHardwareWakeOnVoiceAvailability: ValueObject<bool>
     {
-        private static readonly Logging.IAlexaAppLogger LOG = Logging.AlexaAppLogger.GetInstance(@"D:\.jenkins\jobs\Reaver\branches\Release\workspace\Reaver.Infrastructure\Device\IntelHardwareWakeOnVoiceAvailability.cs");
+        private static readonly Logging.IAlexaAppLogger LOG = Logging.AlexaAppLogger.GetInstance();
 
         public static bool HasIntelHwWovValue = HasIntelHwWov();
 

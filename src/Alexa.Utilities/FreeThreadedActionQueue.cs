@@ -9,7 +9,7 @@ namespace Alexa.Utilities
     /// </summary>
     public class FreeThreadedActionQueue : IActionQueue
     {
-        private static readonly Logging.IAlexaAppLogger LOG = Logging.AlexaAppLogger.GetInstance(@"D:\.jenkins\jobs\Reaver\branches\Release\workspace\Reaver.Infrastructure\Queues\FreeThreadedActionQueue.cs");
+        private static readonly Logging.IAlexaAppLogger LOG = Logging.AlexaAppLogger.GetInstance();
         private class Item
         {
             public int Id;
