@@ -27,8 +27,8 @@ namespace Alexa.LogManager
         /// </summary>
         public const string RecordingPrefix = "[Record]";
 
-        private const EventTask RecordingTask = (EventTask)1;
-        private const EventTask ExpectationTask = (EventTask)2;
+        private const EventTask RecordingTask = Alexa.Logging.AlexaAppLogger.Tasks.Recording;
+        private const EventTask ExpectationTask = Alexa.Logging.AlexaAppLogger.Tasks.Expectation;
         private const int UNLOGGED_EXPECTATION_EVENT_ID = 19;
 
         private readonly ILogMemoryBuffer memoryBuffer;

@@ -126,7 +126,7 @@ namespace Alexa.Logging
         // ---------------
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 7, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 7, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void ControlInteraction(String automationId)
         {
             if (IsEnabled())
@@ -136,7 +136,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 6, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 6, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void KeyboardAction(String virtualKey, String keyStatus)
         {
             if (IsEnabled())
@@ -146,7 +146,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 8, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 8, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void VoiceCapture(String fileName)
         {
             if (IsEnabled())
@@ -156,7 +156,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 17, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 17, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void WakeWordDetected()
         {
             if (IsEnabled())
@@ -166,7 +166,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 9, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 9, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void ControlFocus(String automationId, Boolean focused)
         {
             if (IsEnabled())
@@ -176,7 +176,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 10, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording, Opcode = EventOpcode.Start)]
+        [Event(eventId: 10, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording, Opcode = EventOpcode.Start)]
         public void RecordingStarted(String recordingId)
         {
             if (IsEnabled())
@@ -186,7 +186,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 11, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording, Opcode = EventOpcode.Stop)]
+        [Event(eventId: 11, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording, Opcode = EventOpcode.Stop)]
         public void RecordingEnded(String recordingId)
         {
             if (IsEnabled())
@@ -196,7 +196,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 14, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation)]
+        [Event(eventId: 14, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation)]
         public void SpeechRecognizerStateChanged(String oldState, String newState)
         {
             if (IsEnabled())
@@ -206,7 +206,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 12, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation)]
+        [Event(eventId: 12, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation)]
         public void AlexaStateChanged(String oldState, String newState)
         {
             if (IsEnabled())
@@ -216,14 +216,14 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 13, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation, Opcode = EventOpcode.Receive)]
+        [Event(eventId: 13, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation, Opcode = EventOpcode.Receive)]
         public void DirectiveReceived(String directiveNamespace, String directiveName, String messageId, String dialogRequestId)
         {
             if (IsEnabled()) WriteEvent(13, (directiveNamespace ?? "[Missing]"), (directiveName ?? "[Missing]"), (messageId ?? "[Missing]"), (dialogRequestId ?? "[Missing]"));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 16, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation)]
+        [Event(eventId: 16, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation)]
         public void SpeechMarkupReceived(String ssml)
         {
             if (IsEnabled())
@@ -233,7 +233,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 18, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation)]
+        [Event(eventId: 18, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation)]
         public void SmartHomeResponseReceived(String api, String response)
         {
             if (IsEnabled())
@@ -243,7 +243,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 15, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Recording)]
+        [Event(eventId: 15, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Recording)]
         public void GeneralRecording(String message)
         {
             if (IsEnabled())
@@ -253,7 +253,7 @@ namespace Alexa.Logging
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        [Event(eventId: 19, Level = EventLevel.Verbose, Task = (EventTask)AlexaAppLogger.Tasks.Expectation)]
+        [Event(eventId: 19, Level = EventLevel.Verbose, Task = AlexaAppLogger.Tasks.Expectation)]
         public void UserLoggedIn(String user)
         {
             if (IsEnabled())

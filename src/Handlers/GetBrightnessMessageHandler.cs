@@ -77,7 +77,7 @@ namespace Alexa.DesktopExtension.Handlers
         private static double GetLocalScreenBrightness()
         {
             var scope = new ManagementScope(@"root\WMI");
-            var query = new SelectQuery($@"SELECT * FROM WmiMonitorBrightness");
+            var query = new SelectQuery("SELECT * FROM WmiMonitorBrightness");
             using (var searcher = new ManagementObjectSearcher(scope, query))
             using (ManagementObjectCollection queryCollection = searcher.Get())
             {
@@ -122,7 +122,7 @@ namespace Alexa.DesktopExtension.Handlers
                 }
 
 
-                isSuccess = brightness != 0d ? true : false;
+                isSuccess = brightness != 0d;
             }
             catch(Exception exception)
             {

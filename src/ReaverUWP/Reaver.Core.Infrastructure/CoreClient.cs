@@ -100,8 +100,8 @@ namespace Reaver.Core.Infrastructure
             try
             {
                 var message = new ValueSet();
-                message.Add("MessageType", CONNECTION_TEST_MESSAGE);
-                message.WriteToValueSet("Message", new object());
+                message.Add(MessageConstants.MESSAGE_TYPE_KEY, CONNECTION_TEST_MESSAGE);
+                message.WriteToValueSet(MessageConstants.MESSAGE_KEY, new object());
                 AppServiceResponse response = await appConnection.SendMessageAsync(message);
                 return (response.Status == AppServiceResponseStatus.Success);
             }
@@ -263,8 +263,8 @@ namespace Reaver.Core.Infrastructure
                     }
 
                     ValueSet valueSet = new ValueSet();
-                    valueSet.Add("MessageType", typeof(T).FullName);
-                    valueSet.WriteToValueSet("Message", request);
+                    valueSet.Add(MessageConstants.MESSAGE_TYPE_KEY, typeof(T).FullName);
+                    valueSet.WriteToValueSet(MessageConstants.MESSAGE_KEY, request);
                     var task = connection.SendMessageAsync(valueSet).AsTask();
                     if (!task.Wait(SEND_MESSAGE_TIMEOUT_MS))
                     {
@@ -276,7 +276,7 @@ namespace Reaver.Core.Infrastructure
                     if (task.Result.Status == AppServiceResponseStatus.Success)
                     {
                         LOG.Debug("SendUnqueuedAsync successfully sent for " + typeof(T).FullName);
-                        result = task.Result.Message.ReadFromValueSet<U>("Response", typeof(U).FullName, assembly);
+                        result = task.Result.Message.ReadFromValueSet<U>(MessageConstants.RESPONSE_KEY, typeof(U).FullName, assembly);
                     }
 
                     return result;
@@ -310,8 +310,8 @@ namespace Reaver.Core.Infrastructure
                     }
 
                     ValueSet valueSet = new ValueSet();
-                    valueSet.Add("MessageType", typeof(T).FullName);
-                    valueSet.WriteToValueSet("Message", request);
+                    valueSet.Add(MessageConstants.MESSAGE_TYPE_KEY, typeof(T).FullName);
+                    valueSet.WriteToValueSet(MessageConstants.MESSAGE_KEY, request);
 
                     AppServiceResponse response;
                     var task = connection.SendMessageAsync(valueSet).AsTask();
@@ -343,9 +343,9 @@ namespace Reaver.Core.Infrastructure
                     {
                         if (enableVerboseLogging)
                         {
-                            LOG.Debug("SendAsync succesfully sent for " + typeof(T).FullName.ToString());
+                            LOG.Debug("SendAsync succesfully sent for " + typeof(T).FullName);
                         }
-                        result = response.Message.ReadFromValueSet<U>("Response", typeof(U).FullName, assembly);
+                        result = response.Message.ReadFromValueSet<U>(MessageConstants.RESPONSE_KEY, typeof(U).FullName, assembly);
                     }
                     else
                     {
@@ -376,7 +376,7 @@ namespace Reaver.Core.Infrastructure
 
                 AppServiceRequest request = args.Request;
                 var valueSet = request.Message;
-                string requestType = (string)valueSet["MessageType"];
+                string requestType = (string)valueSet[MessageConstants.MESSAGE_TYPE_KEY];
                 if (requestType == CONNECTION_TEST_MESSAGE)
                 {
                     LOG.Debug("Received connection test message");
@@ -385,7 +385,7 @@ namespace Reaver.Core.Infrastructure
                 LOG.Debug("Received app service request: " + requestType);
 
                 Type requestTypeType = assembly.GetType(requestType);
-                CoreMessage requestMessage = valueSet.ReadFromValueSet<CoreMessage>("Message", requestTypeType);
+                CoreMessage requestMessage = valueSet.ReadFromValueSet<CoreMessage>(MessageConstants.MESSAGE_KEY, requestTypeType);
 
                 ICoreMessageHandler requestHandler;
                 lock (messageHandlers)
@@ -397,7 +397,7 @@ namespace Reaver.Core.Infrastructure
                 {
                     LOG.Debug("Handling app service request: " + requestType);
                     CoreResponse coreResponse = requestHandler.Handle(requestMessage);
-                    responseMessage.WriteToValueSet("Response", coreResponse);
+                    responseMessage.WriteToValueSet(MessageConstants.RESPONSE_KEY, coreResponse);
                 }
                 else
                 {
