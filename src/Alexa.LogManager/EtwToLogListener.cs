@@ -87,9 +87,9 @@ namespace Alexa.LogManager
             return typeof( TEventSource ).GetMethods().Where( MethodHasEventAttribute );
         }
 
-        private bool MethodHasEventAttribute( MethodInfo methodIfInfo )
+        private bool MethodHasEventAttribute( MethodInfo methodInfo )
         {
-            return methodIfInfo.GetCustomAttributes( typeof( EventAttribute ), false ).Length > 0;
+            return methodInfo.GetCustomAttributes( typeof( EventAttribute ), false ).Length > 0;
         }
 
         private void ProcessQueuedEvents()
@@ -151,12 +151,12 @@ namespace Alexa.LogManager
                     recordLog.Debug($"{logPrefix}Control focused: {control} | Focused: {status}");
                     break;
                 case EventFunctions.EventId.RecordRecordingStart:
-                    var recordingInitiator1 = eventWrittenEventArgs.Payload[0];
-                    recordLog.Info($"{logPrefix}Recording started: {recordingInitiator1}");
+                    var recordingStartInitiator = eventWrittenEventArgs.Payload[0];
+                    recordLog.Info($"{logPrefix}Recording started: {recordingStartInitiator}");
                     break;
                 case EventFunctions.EventId.RecordRecordingStop:
-                    var recordingInitiator2 = eventWrittenEventArgs.Payload[0];
-                    recordLog.Info($"{logPrefix}Recording stopped: {recordingInitiator2}");
+                    var recordingStopInitiator = eventWrittenEventArgs.Payload[0];
+                    recordLog.Info($"{logPrefix}Recording stopped: {recordingStopInitiator}");
                     break;
                 case EventFunctions.EventId.RecordInteractionStateChange:
                     var stateChange = eventWrittenEventArgs.Payload[0];

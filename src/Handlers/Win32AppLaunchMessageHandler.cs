@@ -29,8 +29,8 @@ namespace Alexa.DesktopExtension.Handlers
 
         public override CoreResponse Handle(Win32AppLaunchMessage win32AppLaunchMessage)
         {
-            appLauncher.LaunchWin32App(win32AppLaunchMessage.Win32AppExeName, out bool exists, out bool start);
-            return new Win32AppLaunchResponse(exists, start);
+            appLauncher.LaunchWin32App(win32AppLaunchMessage.Win32AppExeName, out bool launched, out bool installed);
+            return new Win32AppLaunchResponse(launched, installed);
         }
 
         #endregion Methods
